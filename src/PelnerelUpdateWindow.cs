@@ -3,7 +3,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using TalmeNex.Raya.Core;
+using TalmeNex.Pelnerel.Core;
 
 namespace Pelnerel.Pcon
 {
@@ -15,7 +15,7 @@ namespace Pelnerel.Pcon
     ///
     /// <para><see cref="ShowFor"/> shows the window modally and blocks until the user picks a button.</para>
     /// </summary>
-    internal static class RayaUpdateWindow
+    internal static class PelnerelUpdateWindow
     {
         /// <summary>
         /// Parsed at runtime, so errors in this markup appear only when the dialog opens and are
@@ -176,12 +176,12 @@ namespace Pelnerel.Pcon
                     RLog.W("update: skipped " + info.Version);
                     // The skipped version is stored under the same product key that RemindLater
                     // uses.
-                    RayaUpdate.SaveSkipped("pcon-planner", info.Version);
+                    PelnerelUpdate.SaveSkipped("pcon-planner", info.Version);
                 }
                 else
                 {
                     RLog.W("update: remind later");
-                    RayaUpdate.RemindLater("pcon-planner");
+                    PelnerelUpdate.RemindLater("pcon-planner");
                 }
             }
             catch (Exception ex) { RLog.W("update dialog failed: " + ex.Message); }
@@ -194,7 +194,7 @@ namespace Pelnerel.Pcon
         {
             string cur = "1.0.4";
             // Codes without a case, including null, get English.
-            switch (RayaPlugin.CurrentLanguage)
+            switch (PelnerelPlugin.CurrentLanguage)
             {
                 case "pl":
                     main = "Dostępna nowa wersja wtyczki Raya: " + newVersion;

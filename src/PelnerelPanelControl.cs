@@ -4,21 +4,22 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using TalmeNex.Raya.Core;
+using TalmeNex.Pelnerel.Core;
+using PelnerelCore = TalmeNex.Pelnerel.Core;
 
 namespace Pelnerel.Pcon
 {
     /// <summary>
     /// Hosts the WebView2 manager panel of the plugin.
     /// </summary>
-    public class RayaPanelControl : UserControl
+    public class PelnerelPanelControl : UserControl
     {
         /// <summary>
         /// The embedded browser is created once per control and is never replaced, so every later
         /// null check on it only guards against a missing core.
         /// </summary>
         private readonly WebView2 mWeb;
-        private RayaBridge mBridge;
+        private PelnerelBridge mBridge;
         private bool mInitStarted;
         private static readonly TimeSpan HeartbeatTimeout = TimeSpan.FromSeconds(5);
         private DispatcherTimer mHeartbeat;
@@ -28,7 +29,7 @@ namespace Pelnerel.Pcon
         /// The most recently constructed panel; the static entry points act on this instance only,
         /// and they do nothing while it is null.
         /// </summary>
-        private static RayaPanelControl sActive;
+        private static PelnerelPanelControl sActive;
 
         /// <summary>Reload the active manager panel WebView in place (used after login/logout events).</summary>
         public static void ReloadActive()
@@ -52,7 +53,7 @@ namespace Pelnerel.Pcon
             if (a != null && a.mBridge != null) a.mBridge.SetLanguage(code);
         }
 
-        public RayaPanelControl()
+        public PelnerelPanelControl()
         {
             // Construction replaces any earlier active panel, so a second panel takes over the
             // static reload and language calls.
@@ -81,7 +82,7 @@ namespace Pelnerel.Pcon
 
                 // The bridge must be attached before the policy handlers and the first navigation,
                 // so the panel's ready signal is never missed.
-                mBridge = new RayaBridge(core, mWeb.Dispatcher, RayaPlugin.CurrentLanguage, "1.0.4")
+                mBridge = new PelnerelBridge(core, mWeb.Dispatcher, PelnerelPlugin.CurrentLanguage, "1.0.4")
                 {
                     OnPanelReady = () => { mPanelReady = true; StopHeartbeat(); },
                     OnReloadRequested = ReloadActive,
@@ -122,19 +123,19 @@ namespace Pelnerel.Pcon
             StopHeartbeat();
             // The probe is awaited before the core is read, so the core can be checked after any
             // delay caused by the probe.
-            bool up = await RayaHttp.ReachableAsync(3);
+            bool up = await PelnerelHttp.ReachableAsync(3);
             CoreWebView2 core = mWeb != null ? mWeb.CoreWebView2 : null;
             if (core == null) return;
             if (up)
             {
-                core.Navigate(RayaConfig.PanelUrl);
+                core.Navigate(PelnerelConfig.PanelUrl);
                 // The server answered, but the panel must still report that it is ready;
                 // otherwise the heartbeat falls back to the splash.
                 StartHeartbeat();
             }
             else
             {
-                RLog.W("panel unreachable -> offline splash; probe: " + (RayaHttp.LastProbeError ?? "no detail"));
+                RLog.W("panel unreachable -> offline splash; probe: " + (PelnerelHttp.LastProbeError ?? "no detail"));
                 ShowSplash();
             }
         }
@@ -143,7 +144,7 @@ namespace Pelnerel.Pcon
         {
             // A blocked target is cancelled outright, with no fallback page; the current page
             // stays shown.
-            if (!RayaConfig.IsAllowedNavigation(e.Uri))
+            if (!PelnerelCore.PelnerelConfig.IsAllowedNavigation(e.Uri))
             {
                 RLog.W("navigation BLOCKED: " + e.Uri);
                 e.Cancel = true;
@@ -167,7 +168,7 @@ namespace Pelnerel.Pcon
                 var core = mWeb != null ? mWeb.CoreWebView2 : null;
                 // NavigateToString keeps the splash in memory, so it also works when the server
                 // cannot be reached.
-                if (core != null) core.NavigateToString(OfflineSplash.Html(RayaPlugin.CurrentLanguage));
+                if (core != null) core.NavigateToString(OfflineSplash.Html(PelnerelPlugin.CurrentLanguage));
             }
             catch { }
         }
