@@ -53,16 +53,21 @@ namespace TalmeNex.Pelnerel.Core
         /// <summary>An absolute URL on the server's own scheme and host.</summary>
         public static bool IsAllowedExternalVideoUrl(string url)
         {
-            Uri u, b;
-            return Uri.TryCreate(url, UriKind.Absolute, out u) && Uri.TryCreate(BaseUrl, UriKind.Absolute, out b)
-                && u.Scheme == b.Scheme && string.Equals(u.Host, b.Host, StringComparison.OrdinalIgnoreCase);
+            return OnServer(url, false);
         }
 
         private static bool IsOwnOrigin(string uri)
         {
+            return OnServer(uri, true);
+        }
+
+        /// <summary>An absolute URI on the base address's scheme and host (and port, when asked).</summary>
+        private static bool OnServer(string uri, bool samePort)
+        {
             Uri u, b;
             return Uri.TryCreate(uri, UriKind.Absolute, out u) && Uri.TryCreate(BaseUrl, UriKind.Absolute, out b)
-                && u.Scheme == b.Scheme && string.Equals(u.Host, b.Host, StringComparison.OrdinalIgnoreCase) && u.Port == b.Port;
+                && u.Scheme == b.Scheme && string.Equals(u.Host, b.Host, StringComparison.OrdinalIgnoreCase)
+                && (!samePort || u.Port == b.Port);
         }
     }
 }
