@@ -109,9 +109,10 @@ namespace Pelnerel.Pcon
 
         private static void ShowPreview(string base64, string mime)
         {
-            // A malformed base64 payload or undecodable image is silently ignored; the mime
-            // argument is not used.
-            try { RayaPreviewWindow.ShowImage(Convert.FromBase64String(base64)); } catch { }
+            // A malformed base64 payload or undecodable image is logged and shows no window; the
+            // mime argument is not used.
+            try { RayaPreviewWindow.ShowImage(Convert.FromBase64String(base64)); }
+            catch (Exception ex) { RLog.W("preview failed: " + ex.Message); }
         }
 
         /// <summary>Navigate to the panel, or to the offline splash when the server is unreachable.</summary>

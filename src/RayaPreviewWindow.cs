@@ -25,7 +25,8 @@ namespace Pelnerel.Pcon
 
         public static void ShowImage(byte[] bytes)
         {
-            try { new RayaPreviewWindow(bytes).Show(); } catch { }
+            try { new RayaPreviewWindow(bytes).Show(); }
+            catch (Exception ex) { RLog.W("preview failed: " + ex.Message); }
         }
 
         private RayaPreviewWindow(byte[] bytes)
