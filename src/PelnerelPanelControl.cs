@@ -82,7 +82,7 @@ namespace Pelnerel.Pcon
 
                 // The bridge must be attached before the policy handlers and the first navigation,
                 // so the panel's ready signal is never missed.
-                mBridge = new PelnerelBridge(core, mWeb.Dispatcher, PelnerelPlugin.CurrentLanguage, "1.0.4")
+                mBridge = new PelnerelBridge(core, mWeb.Dispatcher, PelnerelPlugin.CurrentLanguage, PelnerelConfig.Version)
                 {
                     OnPanelReady = () => { mPanelReady = true; StopHeartbeat(); },
                     OnReloadRequested = ReloadActive,

@@ -112,8 +112,6 @@ namespace Pelnerel.Pcon
             try
             {
                 string mainText, contentText, btnDownload, btnLater, btnSkip;
-                // The current version shown to the user is a literal inside Texts and is separate
-                // from the version given to the bridge.
                 Texts(info.Version, out mainText, out contentText, out btnDownload, out btnLater, out btnSkip);
                 // Release notes are appended below the localized body.
                 if (!string.IsNullOrEmpty(info.ReleaseNotes))
@@ -192,7 +190,7 @@ namespace Pelnerel.Pcon
         /// </summary>
         private static void Texts(string newVersion, out string main, out string content, out string btnDownload, out string btnLater, out string btnSkip)
         {
-            string cur = "1.0.4";
+            string cur = PelnerelConfig.Version;
             // Codes without a case, including null, get English.
             switch (PelnerelPlugin.CurrentLanguage)
             {
