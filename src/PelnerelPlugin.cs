@@ -202,7 +202,7 @@ namespace Pelnerel.Pcon
             // The dispatcher is captured on the calling UI thread because the continuation runs on
             // the thread pool and must marshal back to show the window.
             Dispatcher disp = Dispatcher.CurrentDispatcher;
-            PelnerelUpdate.CheckAsync("pcon-planner", PelnerelConfig.Version).ContinueWith(delegate(Task<UpdateInfo> t)
+            PelnerelUpdate.CheckAsync(PelnerelConfig.UpdateHostSlug, PelnerelConfig.Version).ContinueWith(delegate(Task<UpdateInfo> t)
             {
                 UpdateInfo info = null;
                 // t.Result rethrows a faulted task's exception wrapped in an AggregateException.

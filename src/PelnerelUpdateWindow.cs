@@ -174,12 +174,12 @@ namespace Pelnerel.Pcon
                     RLog.W("update: skipped " + info.Version);
                     // The skipped version is stored under the same product key that RemindLater
                     // uses.
-                    PelnerelUpdate.SaveSkipped("pcon-planner", info.Version);
+                    PelnerelUpdate.SaveSkipped(PelnerelConfig.UpdateHostSlug, info.Version);
                 }
                 else
                 {
                     RLog.W("update: remind later");
-                    PelnerelUpdate.RemindLater("pcon-planner");
+                    PelnerelUpdate.RemindLater(PelnerelConfig.UpdateHostSlug);
                 }
             }
             catch (Exception ex) { RLog.W("update dialog failed: " + ex.Message); }
